@@ -162,7 +162,7 @@ namespace AdSwitchCleaner.App
                     {
                         // Counts the same two risk levels as the uninstall badge and the bloatware
                         // filter.
-                        var hardwareWarnCount = apps.Count(a => a.RiskLevel == AppRiskLevel.HighRiskBloatware || a.RiskLevel == AppRiskLevel.StandardPromotional);
+                        var hardwareWarnCount = apps.Count(a => a.RiskLevel == AppRiskLevel.HighRiskBloatware || a.RiskLevel == AppRiskLevel.AdPromoWarning);
                         SetStatus($"扫描完成：发现 {report.Summary.RulesExplicitOn} 项明确开启的广告开关、{startups.Count(s => s.IsEnabled && !s.IsProtected)} 项第三方开机自启、{hardwareWarnCount} 款高危/含广告软件。");
                     }
                 }
@@ -286,12 +286,12 @@ namespace AdSwitchCleaner.App
             foreach (var result in report.RuleResults)
             {
                 // Skip OS version not applicable items entirely for a clean layout
-                if (result.EffectiveStatus == EffectiveStatus.NotApplicableInCurrentOs) continue;
+                if (result.EffectiveStatus == EffectiveStatus.NotApplicable) continue;
                 // Scan results whose rule is not in the loaded pack get no row.
                 if (!ruleById.TryGetValue(result.RuleId, out var rule)) continue;
 
-                bool isOn = result.EffectiveStatus == EffectiveStatus.EnabledInPolicyLevel;
-                bool isOff = result.EffectiveStatus == EffectiveStatus.DisabledInPolicyLevel;
+                bool isOn = result.EffectiveStatus == EffectiveStatus.AdSwitchOn;
+                bool isOff = result.EffectiveStatus == EffectiveStatus.AdSwitchOff;
                 bool isFailed = result.EffectiveStatus == EffectiveStatus.ReadFailed;
 
                 string statusLabels = isOn ? "广告开启中" :
@@ -308,8 +308,8 @@ namespace AdSwitchCleaner.App
 
                 // Checked = Ad Enabled; unconfigured items count as enabled, failed reads do not.
                 bool swToggleAdEnabled = isOn || (!isOff && !isFailed);
-                // Advanced-risk rules and failed reads are shown but cannot be switched.
-                bool canToggle = result.RiskLevel != RiskLevel.Advanced && !isFailed;
+                // Observe-only rules and failed reads are shown but cannot be switched.
+                bool canToggle = result.RiskLevel != RiskLevel.ObserveOnly && !isFailed;
 
                 var sideEffectSubNote = string.IsNullOrWhiteSpace(result.SideEffectNote)
                     ? result.StatusReason
@@ -335,7 +335,7 @@ namespace AdSwitchCleaner.App
             // True sorts after false, so descending puts explicitly enabled rules first, and rows
             // are then ordered by Category. LINQ ordering is stable, so rows with the same
             // category keep their scan order.
-            _allAdRows = rows.OrderByDescending(r => r.ScanResult.EffectiveStatus == EffectiveStatus.EnabledInPolicyLevel).ThenBy(r => r.ScanResult.Category).ToList();
+            _allAdRows = rows.OrderByDescending(r => r.ScanResult.EffectiveStatus == EffectiveStatus.AdSwitchOn).ThenBy(r => r.ScanResult.Category).ToList();
 
             TxtAdsCount.Text = report.Summary.RulesExplicitOn.ToString();
             ApplyAdFilter();
@@ -347,7 +347,7 @@ namespace AdSwitchCleaner.App
         {
             bool onlyOn = ChkOnlyAdsOn.IsChecked == true;
             var filtered = onlyOn
-                ? _allAdRows.Where(r => r.ScanResult.EffectiveStatus == EffectiveStatus.EnabledInPolicyLevel).ToList()
+                ? _allAdRows.Where(r => r.ScanResult.EffectiveStatus == EffectiveStatus.AdSwitchOn).ToList()
                 : _allAdRows;
 
             ListAdSwitches.ItemsSource = filtered;
@@ -366,7 +366,7 @@ namespace AdSwitchCleaner.App
             var rows = startups.Select(s =>
             {
                 Brush bg, fg;
-                // Badge colour priority is protected, then disabled, then known false positive,
+                // Badge colour priority is protected, then disabled, then high attention ("建议关闭"),
                 // then everything else.
                 if (s.IsProtected)
                 {
@@ -378,7 +378,7 @@ namespace AdSwitchCleaner.App
                     bg = GetBrush("BadgeOkBgBrush");
                     fg = GetBrush("BadgeOkFgBrush");
                 }
-                else if (s.Classification == StartupClassification.KnownFalsePositive)
+                else if (s.Classification == StartupClassification.HighAttentionPromoOrAutoLaunch)
                 {
                     bg = GetBrush("BadgeAmberBgBrush");
                     fg = GetBrush("BadgeAmberFgBrush");
@@ -441,11 +441,11 @@ namespace AdSwitchCleaner.App
                         riskBg = GetBrush("BadgeHighRiskBgBrush");
                         riskFg = GetBrush("BadgeHighRiskFgBrush");
                         break;
-                    case AppRiskLevel.StandardPromotional:
+                    case AppRiskLevel.AdPromoWarning:
                         riskBg = GetBrush("BadgeAmberBgBrush");
                         riskFg = GetBrush("BadgeAmberFgBrush");
                         break;
-                    case AppRiskLevel.HardwareCriticalWarning:
+                    case AppRiskLevel.HardwareOrDriverCaution:
                         riskBg = GetBrush("BadgeHardwareBgBrush");
                         riskFg = GetBrush("BadgeHardwareFgBrush");
                         break;
@@ -476,13 +476,13 @@ namespace AdSwitchCleaner.App
                     CautionWarningText = hasWarning ? $"⚠ {a.CautionWarning}" : string.Empty,
                     CautionWarningVisibility = hasWarning ? Visibility.Visible : Visibility.Collapsed,
                     GuidanceNote = a.GuidanceNote ?? string.Empty,
-                    ActionButtonText = a.LaunchMode == UninstallLaunchMode.OpenWindowsInstalledApps ? "在系统设置中卸载" : "打开卸载程序",
+                    ActionButtonText = a.LaunchMode == UninstallLaunchMode.SystemSettingsFallback ? "在系统设置中卸载" : "打开卸载程序",
                     AppIcon = appIcon,
                     FallbackInitial = GetFallbackInitial(a.DisplayName)
                 };
             }).ToList();
 
-            TxtUninstallCount.Text = apps.Count(a => a.RiskLevel == AppRiskLevel.HighRiskBloatware || a.RiskLevel == AppRiskLevel.StandardPromotional).ToString();
+            TxtUninstallCount.Text = apps.Count(a => a.RiskLevel == AppRiskLevel.HighRiskBloatware || a.RiskLevel == AppRiskLevel.AdPromoWarning).ToString();
 
             ApplyUninstallFilter();
         }
@@ -498,7 +498,7 @@ namespace AdSwitchCleaner.App
 
             if (onlyBloatIds)
             {
-                filtered = filtered.Where(x => x.Item.RiskLevel == AppRiskLevel.HighRiskBloatware || x.Item.RiskLevel == AppRiskLevel.StandardPromotional);
+                filtered = filtered.Where(x => x.Item.RiskLevel == AppRiskLevel.HighRiskBloatware || x.Item.RiskLevel == AppRiskLevel.AdPromoWarning);
             }
 
             if (!string.IsNullOrWhiteSpace(keyword))
@@ -666,7 +666,7 @@ namespace AdSwitchCleaner.App
             // Unconfigured rows are left alone even though their switch shows as on. Targets come
             // from the last scan, not from the filtered view.
             var targets = _allAdRows
-                .Where(r => r.Rule.RiskLevel == RiskLevel.Safe && r.Rule.CanAutoDisableInPhase2 && r.ScanResult.EffectiveStatus == EffectiveStatus.EnabledInPolicyLevel)
+                .Where(r => r.Rule.RiskLevel == RiskLevel.Safe && r.Rule.CanAutoDisableInPhase2 && r.ScanResult.EffectiveStatus == EffectiveStatus.AdSwitchOn)
                 .ToList();
 
             if (targets.Count == 0)
@@ -755,9 +755,9 @@ namespace AdSwitchCleaner.App
 
             // The stronger warning needs both the hardware risk level and a non-empty caution
             // text; either one alone gets the plain prompt.
-            bool isHardwareCritical = vm.Item.RiskLevel == AppRiskLevel.HardwareCriticalWarning && !string.IsNullOrWhiteSpace(vm.Item.CautionWarning);
+            bool isHardwareCritical = vm.Item.RiskLevel == AppRiskLevel.HardwareOrDriverCaution && !string.IsNullOrWhiteSpace(vm.Item.CautionWarning);
 
-            bool isSystemAppsPage = vm.Item.LaunchMode == UninstallLaunchMode.OpenWindowsInstalledApps;
+            bool isSystemAppsPage = vm.Item.LaunchMode == UninstallLaunchMode.SystemSettingsFallback;
             string actionPrefix = isSystemAppsPage ? "在 Windows「已安装的应用」中查看并卸载" : "打开官方卸载程序以卸载";
 
             var confirmMsg = isHardwareCritical
@@ -987,82 +987,5 @@ namespace AdSwitchCleaner.App
 
         private void SetStatus(string msg) => TxtStatusMessage.Text = msg;
         private Brush GetBrush(string key) => (Brush)Application.Current.Resources[key];
-    }
-
-    // ============================
-    //  View Model Mappers & Definitions
-    // ============================
-
-    public sealed class AdSwitchRowVm
-    {
-        /// <summary>
-        /// Bound to an ad switch row; the template's Tag passes the whole instance to
-        /// AdToggle_Click.
-        /// </summary>
-        public AdSwitchRule Rule { get; set; } = null!;
-        public RuleScanResult ScanResult { get; set; } = null!;
-        public string Title { get; set; } = string.Empty;
-        public string AppName { get; set; } = string.Empty;
-        public string Description { get; set; } = string.Empty;
-        public string SubNote { get; set; } = string.Empty;
-        public Visibility SubNoteVisibility { get; set; }
-        public bool IsAdEnabled { get; set; }
-        public bool CanToggle { get; set; }
-        public string StatusBadgeText { get; set; } = string.Empty;
-        public Brush BadgeBackground { get; set; } = null!;
-        public Brush BadgeForeground { get; set; } = null!;
-    }
-
-    public sealed class UninstallRowVm
-    {
-        public UninstallableAppItem Item { get; set; } = null!;
-        public string DisplayName { get; set; } = string.Empty;
-        public string VersionText { get; set; } = string.Empty;
-        public string RiskBadgeText { get; set; } = string.Empty;
-        public Brush RiskBadgeBackground { get; set; } = null!;
-        public Brush RiskBadgeForeground { get; set; } = null!;
-        public string CautionWarningText { get; set; } = string.Empty;
-        public Visibility CautionWarningVisibility { get; set; }
-        public string GuidanceNote { get; set; } = string.Empty;
-
-        /// <summary>
-        /// The default is always overwritten in BindUninstallRows by a text chosen from the launch
-        /// mode.
-        /// </summary>
-        public string ActionButtonText { get; set; } = "打开卸载程序";
-
-        // Native Icon Properties
-        public ImageSource? AppIcon { get; set; }
-        public string FallbackInitial { get; set; } = "应";
-    }
-
-    public sealed class StartupRowVm
-    {
-        public ManagedStartupItem Item { get; set; } = null!;
-        public string DisplayTitle { get; set; } = string.Empty;
-        public string SourceLabel { get; set; } = string.Empty;
-        public string StatusBadge { get; set; } = string.Empty;
-        public string ImpactSummary { get; set; } = string.Empty;
-        public string TechnicalNote { get; set; } = string.Empty;
-        public bool IsEnabled { get; set; }
-        public bool CanToggle { get; set; }
-        public Brush BadgeBackground { get; set; } = null!;
-        public Brush BadgeForeground { get; set; } = null!;
-
-        // Native Icon Properties
-        public ImageSource? AppIcon { get; set; }
-        public string FallbackInitial { get; set; } = "应";
-    }
-
-    public sealed class SnapshotRowVm
-    {
-        /// <summary>
-        /// "registry" or "startup"; BtnRestoreSingle_Click routes on this value, and Id is a
-        /// SnapshotId or an ItemKey to match.
-        /// </summary>
-        public string Kind { get; set; } = string.Empty;
-        public string Id { get; set; } = string.Empty;
-        public string Title { get; set; } = string.Empty;
-        public string Detail { get; set; } = string.Empty;
     }
 }

@@ -234,7 +234,7 @@ public sealed class WindowsRegistryProbe : IRegistryProbe
     /// becomes "18446744073709551615". MultiString joins with ";", and Binary becomes uppercase
     /// hex, e.g. bytes 0A FF give "0AFF".
     /// </summary>
-    private static string FormatRawValue(object raw, RegistryValueKind kind) => kind switch
+    internal static string FormatRawValue(object raw, RegistryValueKind kind) => kind switch
     {
         RegistryValueKind.DWord => ((uint)Convert.ToInt32(raw, CultureInfo.InvariantCulture)).ToString(CultureInfo.InvariantCulture),
         RegistryValueKind.QWord => ((ulong)Convert.ToInt64(raw, CultureInfo.InvariantCulture)).ToString(CultureInfo.InvariantCulture),

@@ -53,7 +53,7 @@ public sealed partial class RegistrySwitchService
     /// <summary>
     /// 安全地修改单条受信任的系统级或应用级开关。
     /// </summary>
-    public OperationResult SetAdSwitchState(AdSwitchRule rule, bool turnAdOn)
+    public OperationResult SetAdSwitchState(AdSwitchRule rule, bool desiredAdOn)
     {
         // The license is checked before the rule lookup, so an unlicensed caller gets the same
         // answer for every rule.
@@ -77,7 +77,7 @@ public sealed partial class RegistrySwitchService
         // From here on only the trusted copy is used, and the caller's rule contributes nothing
         // but its RuleId. Turning on writes the first of OnValues. A null or empty list, or a
         // blank OffValue, gives no target and is refused below.
-        var targetValue = turnAdOn
+        var targetValue = desiredAdOn
             ? trustedRule.Interpretation.OnValues?.FirstOrDefault()
             : trustedRule.Interpretation.OffValue;
 
@@ -137,39 +137,19 @@ public sealed partial class RegistrySwitchService
                         return (false, new OperationResult(false, "快照缺少写入基准值，无法验证当前冲突。"));
                     }
 
-                    // This throwaway rule only feeds the probe. Any recorded kind other than
-                    // "DWord" is probed as String, which matches how writes record their kind.
-                    var probeResult = _probe.ProbeRegistryRule(new AdSwitchRule
-                    {
-                        RuleId = "__rollback_probe__",
-                        DisplayTitle = "__rollback_probe__",
-                        Path = new RulePath { Hive = snapshot.Hive, View = snapshot.View, SubKey = subKey, ValueName = valueName },
-                        ValueKind = snapshot.LastWrittenValueKind == "DWord" ? RuleValueKind.DWord : RuleValueKind.String,
-                        RiskLevel = RiskLevel.ObserveOnly,
-                        ApplicableScopes = [ClassificationScope.User],
-                        RequiredPrivileges = PrivilegeLevel.User,
-                        CenterCategoryId = "__rollback_probe__",
-                        Confidence = SourceConfidence.ProcMonConfirmed,
-                        Interpretation = new RuleInterpretation { OnValues = [], Meaning = string.Empty }
-                    }, [ClassificationScope.User]);
+                    var probeResult = _probe.ReadValue(snapshot.Hive, snapshot.View, subKey, valueName);
 
                     var currentStatus = probeResult.ReadStatus;
                     var currentRawValue = probeResult.RawValue;
 
-                    if (currentStatus != RegistryReadStatus.Ok)
+                    if (currentStatus != RegistryReadStatus.Success)
                     {
                         return (false, new OperationResult(false, $"当前注册表读取异常（状态：{currentStatus}），拒绝回滚。", ConflictDetected: true));
                     }
 
-                    // These names must match those stored in LastWrittenValueKind. Any other kind
-                    // maps to "Unknown", which never matches and so counts as a conflict.
-                    var currentKindStr = probeResult.ValueKind switch
-                    {
-                        RuleValueKind.DWord => "DWord",
-                        RuleValueKind.String => "String",
-                        RuleValueKind.ExpandString => "ExpandString",
-                        _ => "Unknown"
-                    };
+                    // The probe names kinds as LastWrittenValueKind stores them. Any other kind, such
+                    // as Binary, never matches and so counts as a conflict.
+                    var currentKindStr = probeResult.ActualValueKind;
 
                     // Values are compared ignoring case, so a string changed only in letter case
                     // is not seen as a conflict.
@@ -297,8 +277,8 @@ public sealed partial class RegistrySwitchService
             {
                 // A null SubKey is stored as an empty string, so the snapshot always holds a
                 // non-null path.
-                var subKey = string.IsNullOrEmpty(rule.Path.SubKey) ? @"" : rule.Path.SubKey;
-                var valueName = rule.Path.ValueName;
+                var subKey = string.IsNullOrEmpty(rule.Locator.SubKey) ? @"" : rule.Locator.SubKey;
+                var valueName = rule.Locator.ValueName;
 
                 var currentSid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? string.Empty;
                 // At most one snapshot is kept per rule, matched ignoring case.
@@ -314,7 +294,7 @@ public sealed partial class RegistrySwitchService
                 // and the original value and kind stay null.
                 try
                 {
-                    using var readKey = OpenSubKeyReadOnly(rule.Path.Hive, subKey, rule.Path.View);
+                    using var readKey = OpenSubKeyReadOnly(rule.Locator.Hive, subKey, rule.Locator.View);
                     if (readKey != null)
                     {
                         keyExists = true;
@@ -325,8 +305,8 @@ public sealed partial class RegistrySwitchService
                             // stored.
                             var init = new RegistryChangeSnapshot
                             {
-                                SnapshotId = "temp", RuleId = rule.RuleId, DisplayTitle = rule.DisplayTitle,
-                                Hive = rule.Path.Hive, View = rule.Path.View, UserSid = currentSid, SubKey = subKey, ValueName = valueName,
+                                SnapshotId = "temp", RuleId = rule.RuleId, DisplayTitle = rule.Title,
+                                Hive = rule.Locator.Hive, View = rule.Locator.View, UserSid = currentSid, SubKey = subKey, ValueName = valueName,
                                 KeyExistedBefore = true, ValueExistedBefore = true, OriginalValueKind = null, OriginalRawValue = null,
                                 LastWrittenValueKind = null, LastWrittenRawValue = null,
                                 FirstModifiedAt = DateTimeOffset.Now, LastModifiedAt = DateTimeOffset.Now
@@ -348,7 +328,7 @@ public sealed partial class RegistrySwitchService
                     snapshot = snapshot with
                     {
                         SnapshotId = Guid.NewGuid().ToString("N"),
-                        LastWrittenValueKind = rule.ValueKind == RuleValueKind.DWord ? "DWord" : "String",
+                        LastWrittenValueKind = rule.Locator.ValueKind == ExpectedValueKind.DWord ? "DWord" : "String",
                         LastWrittenRawValue = targetRawValue,
                         LastModifiedAt = DateTimeOffset.Now
                     };
@@ -362,9 +342,9 @@ public sealed partial class RegistrySwitchService
                     {
                         SnapshotId = Guid.NewGuid().ToString("N"),
                         RuleId = rule.RuleId,
-                        DisplayTitle = rule.DisplayTitle,
-                        Hive = rule.Path.Hive,
-                        View = rule.Path.View,
+                        DisplayTitle = rule.Title,
+                        Hive = rule.Locator.Hive,
+                        View = rule.Locator.View,
                         UserSid = currentSid,
                         SubKey = subKey,
                         ValueName = valueName,
@@ -372,7 +352,7 @@ public sealed partial class RegistrySwitchService
                         ValueExistedBefore = valueExists,
                         OriginalValueKind = kindBefore,
                         OriginalRawValue = rawValueBefore,
-                        LastWrittenValueKind = rule.ValueKind == RuleValueKind.DWord ? "DWord" : "String",
+                        LastWrittenValueKind = rule.Locator.ValueKind == ExpectedValueKind.DWord ? "DWord" : "String",
                         LastWrittenRawValue = targetRawValue,
                         FirstModifiedAt = DateTimeOffset.Now,
                         LastModifiedAt = DateTimeOffset.Now
@@ -384,10 +364,10 @@ public sealed partial class RegistrySwitchService
                 OperationResult result;
                 try
                 {
-                    using var writeKey = OpenSubKeyWritable(rule.Path.Hive, subKey, rule.Path.View)
-                        ?? Registry.CurrentUser.CreateSubKey(
+                    using var writeKey = OpenSubKeyWritable(rule.Locator.Hive, subKey, rule.Locator.View)
+                        ?? CreateSubKeyWritable(rule.Locator.Hive,
                             string.IsNullOrEmpty(subKey) ? "AdSwitchCleaner_Created_Root" : subKey, 
-                            true);
+                            rule.Locator.View);
 
                     if (writeKey == null)
                     {
@@ -395,10 +375,10 @@ public sealed partial class RegistrySwitchService
                         return (false, new OperationResult(false, "无法创建或打开目标注册表键，拒绝操作。"));
                     }
 
-                    SetTypedValue(writeKey, valueName, rule.ValueKind == RuleValueKind.DWord ? "DWord" : "String", targetRawValue);
+                    SetTypedValue(writeKey, valueName, rule.Locator.ValueKind == ExpectedValueKind.DWord ? "DWord" : "String", targetRawValue);
                     result = new OperationResult(
                         true, 
-                        $"已成功修改 {rule.DisplayTitle}，回滚沙盒底座快照已落盘。");
+                        $"已成功修改 {rule.Title}，回滚沙盒底座快照已落盘。");
                 }
                 catch (Exception ex)
                 {

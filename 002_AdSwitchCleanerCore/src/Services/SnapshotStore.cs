@@ -36,6 +36,13 @@ public sealed class AppStateSnapshotFile
     public int SchemaVersion { get; set; } = 1;
     public List<RegistryChangeSnapshot> RegistrySnapshots { get; set; } = [];
     public List<DisabledStartupSnapshot> DisabledStartups { get; set; } = [];
+
+    /// <summary>
+    /// An action sets this to false when the change it recorded did not happen, so that
+    /// ExecuteLocked does not save that state. It is not written to the file.
+    /// </summary>
+    [JsonIgnore]
+    public bool RollbackSaved { get; set; } = true;
 }
 
 /// <summary>
@@ -117,13 +124,36 @@ public sealed class SnapshotStore
 
             // If the action throws, nothing is written and the file stays as it was.
             var (saveState, result) = action(file);
-            if (saveState)
+            if (saveState && file.RollbackSaved)
             {
-                var json = JsonSerializer.Serialize(file, JsonOptions);
-                SafeFileHelper.WriteTextAtomicallySafe(_stateDir, StateFileName, json);
+                Save(file);
             }
             return result;
         });
+    }
+
+    /// <summary>
+    /// Writes the state file at once, as ExecuteLocked saves it, for an action that needs its
+    /// backup on disk before it goes on while ExecuteLocked holds the lock. Returns the reason
+    /// instead of throwing when the write fails.
+    /// </summary>
+    public (bool Saved, string? Error) TrySaveAndSync(AppStateSnapshotFile state)
+    {
+        try
+        {
+            Save(state);
+            return (true, null);
+        }
+        catch (Exception ex)
+        {
+            return (false, ex.Message);
+        }
+    }
+
+    private void Save(AppStateSnapshotFile file)
+    {
+        var json = JsonSerializer.Serialize(file, JsonOptions);
+        SafeFileHelper.WriteTextAtomicallySafe(_stateDir, StateFileName, json);
     }
 
     private (bool Success, AppStateSnapshotFile File, string? Error) ReadInternalStrict()

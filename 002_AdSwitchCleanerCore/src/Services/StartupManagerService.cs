@@ -257,7 +257,9 @@ public sealed class StartupManagerService
                         SourceLabel = item.SourceLabel,
                         Hive = item.Hive,
                         View = item.View,
-                        SubKey = item.SubKey
+                        SubKey = item.SubKey,
+                        UserSid = WindowsIdentity.GetCurrent().User?.Value ?? string.Empty,
+                        DisabledAt = DateTimeOffset.Now
                     });
                     var (saved, saveError) = _snapshotStore.TrySaveAndSync(state);
                     if (!saved)
