@@ -2,7 +2,8 @@
 // Core only on non-Windows builds, where the framework's registry throws. Each hive is one JSON
 // file in the folder named by ADSWITCH_STANDIN_DIR: key path -> value name -> { "Kind", "Data" },
 // e.g. { "Software\\Vendor": { "Enabled": { "Kind": "DWord", "Data": 1 } } }. A key exists when
-// it or a key below it is listed. Every write is saved at once. Only the members the Core calls.
+// it or a key below it is listed; Binary data is hex text. Every write is saved at once. Only the
+// members the Core calls; the enums (RegistryHive, RegistryView, …) are the framework's own.
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -102,7 +103,7 @@ internal sealed class RegistryKey : IDisposable
 
     public void SetValue(string? name, object value, RegistryValueKind valueKind)
     {
-        var data = JsonSerializer.SerializeToElement(value is byte[] bytes ? Convert.ToHexString(bytes) : value, JsonOptions);
+        var data = JsonSerializer.SerializeToElement(value, JsonOptions);
         Update(hive =>
         {
             var physical = Physical(_path);

@@ -133,9 +133,9 @@ public sealed class SnapshotStore
     }
 
     /// <summary>
-    /// Writes the state file at once, as ExecuteLocked saves it, for an action that needs its
-    /// backup on disk before it goes on while ExecuteLocked holds the lock. Returns the reason
-    /// instead of throwing when the write fails.
+    /// Writes the state file at once, atomically and with the same JSON options as ExecuteLocked.
+    /// An action running inside ExecuteLocked calls it to have its backup on disk before it goes
+    /// on. Returns the reason instead of throwing when the write fails.
     /// </summary>
     public (bool Saved, string? Error) TrySaveAndSync(AppStateSnapshotFile state)
     {
