@@ -1,4 +1,3 @@
-using AdSwitchCleaner.Core.Licensing;
 using AdSwitchCleaner.Core.Models;
 using AdSwitchCleaner.Core.Services;
 

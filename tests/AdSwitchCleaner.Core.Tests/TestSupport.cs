@@ -97,9 +97,9 @@ public abstract class StandInTest : IDisposable
         }, SigningKey.GetEncoded());
     }
 
-    protected Ed25519LicenseService Licence(bool activated, TimeProvider? clock = null)
+    protected Ed25519LicenseService Licence(bool activated)
     {
-        var licence = new Ed25519LicenseService(StateDir, TestPublicKeys, timeProvider: clock);
+        var licence = new Ed25519LicenseService(StateDir, TestPublicKeys);
         if (activated)
         {
             Assert.True(licence.ActivateWithKey(SignKey()).IsActivated);
