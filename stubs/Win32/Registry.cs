@@ -1,4 +1,4 @@
-// Stand-in for the Windows registry (Microsoft.Win32.Registry and RegistryKey), compiled into the
+// Stand-in for the Windows registry (Microsoft.Win32.RegistryKey), compiled into the
 // Core only on non-Windows builds, where the framework's registry throws. Each hive is one JSON
 // file in the folder named by ADSWITCH_STANDIN_DIR: key path -> value name -> { "Kind", "Data" },
 // e.g. { "Software\\Vendor": { "Enabled": { "Kind": "DWord", "Data": 1 } } }. A key exists when
@@ -9,11 +9,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Microsoft.Win32;
-
-internal static class Registry
-{
-    public static RegistryKey CurrentUser => RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
-}
 
 internal sealed class RegistryKey : IDisposable
 {

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using AdSwitchCleaner.Core.Models;
 using AdSwitchCleaner.Core.Scanners;
 
@@ -52,6 +53,18 @@ public sealed class RegistrySwitchTests : StandInTest
         Assert.Equal(("DWord", "1"), Read(RegistryHiveKind.HKCU, ContentDelivery, Tips));
         Assert.Equal((null, null), Read(RegistryHiveKind.HKLM, AcrobatLockDown, "bAcroSuppressUpsell"));
         Assert.Empty(SavedState().RegistrySnapshots);
+
+        // Forced, a rollback whose machine key was removed meanwhile writes the original back there.
+        Seed("HKLM", AcrobatLockDown, "bAcroSuppressUpsell", "DWord", 0);
+        Assert.True(service.SetAdSwitchState(Builtin.Rule("adobe.acrobat.upsell"), desiredAdOn: false).Success);
+        var hklm = JsonNode.Parse(File.ReadAllText(RegistryFile("HKLM")))!.AsObject();
+        hklm.Remove(AcrobatLockDown);
+        File.WriteAllText(RegistryFile("HKLM"), hklm.ToJsonString());
+        var forced = service.RollbackRegistrySnapshot(SavedState().RegistrySnapshots.Single().SnapshotId, forceOverwriteConflict: true);
+
+        Assert.True(forced.Success, forced.Message);
+        Assert.Equal(("DWord", "0"), Read(RegistryHiveKind.HKLM, AcrobatLockDown, "bAcroSuppressUpsell"));
+        Assert.Equal((null, null), Read(RegistryHiveKind.HKCU, AcrobatLockDown, "bAcroSuppressUpsell"));
     }
 
     [Fact]

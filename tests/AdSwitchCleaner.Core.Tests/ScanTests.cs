@@ -68,6 +68,8 @@ public sealed class ScanTests : StandInTest
     [Fact]
     public void BrowserScan_ReadsProfileSitesAndHklmPolicyOverHkcu()
     {
+        // The local data folder is reached through a linked folder, as a temp path often is.
+        Directory.CreateSymbolicLink(Path.Combine(Root, "data"), Directory.CreateDirectory(Path.Combine(Root, "real-data")).FullName);
         SeedEdgeProfile("Default", """
             {"profile":{"default_content_setting_values":{"notifications":3},
               "content_settings":{"exceptions":{"notifications":{

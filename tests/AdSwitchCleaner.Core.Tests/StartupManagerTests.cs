@@ -57,13 +57,17 @@ public sealed class StartupManagerTests : StandInTest
     [Fact]
     public void TurnOnAgain_WritesTheCommandBackWithItsKind()
     {
+        Seed("HKCU", HkcuRun, "Tool", "ExpandString", @"%LOCALAPPDATA%\Tool\tool.exe");
         var service = Service(Licence(activated: true));
         Assert.True(service.SetStartupEnabled(Item(service, "OneDrive"), enable: false).Success);
+        Assert.True(service.SetStartupEnabled(Item(service, "Tool"), enable: false).Success);
 
         var result = service.SetStartupEnabled(Item(service, "OneDrive"), enable: true);
 
         Assert.True(result.Success, result.Message);
         Assert.Equal(("String", OneDriveCommand), Read(RegistryHiveKind.HKCU, HkcuRun, "OneDrive"));
+        Assert.True(service.SetStartupEnabled(Item(service, "Tool"), enable: true).Success);
+        Assert.Equal(("ExpandString", @"%LOCALAPPDATA%\Tool\tool.exe"), Read(RegistryHiveKind.HKCU, HkcuRun, "Tool"));
         Assert.Empty(SavedState().DisabledStartups);
         Assert.True(Item(service, "OneDrive").IsEnabled);
     }
@@ -80,8 +84,7 @@ public sealed class StartupManagerTests : StandInTest
         Assert.Equal(2, results.Count);
         Assert.All(results, r => Assert.True(r.Success, r.Message));
         Assert.Equal(("String", OneDriveCommand), Read(RegistryHiveKind.HKCU, HkcuRun, "OneDrive"));
-        // HKLM backups are written back as ExpandString.
-        Assert.Equal(("ExpandString", SteamCommand), Read(RegistryHiveKind.HKLM, HklmRun, "Steam", RegistryViewKind.Registry32));
+        Assert.Equal(("String", SteamCommand), Read(RegistryHiveKind.HKLM, HklmRun, "Steam", RegistryViewKind.Registry32));
         Assert.Empty(SavedState().DisabledStartups);
     }
 
@@ -100,6 +103,19 @@ public sealed class StartupManagerTests : StandInTest
         Assert.False(service.SetStartupEnabled(Item(service, "Steam"), enable: false).Success);
         Assert.NotNull(Read(RegistryHiveKind.HKLM, HklmRun, "Steam", RegistryViewKind.Registry32).Raw);
         Assert.True(service.SetStartupEnabled(Item(service, "MicrosoftEdgeAutoLaunch_0A1B"), enable: true).Success);
+
+        // Without the rights to write HKLM, the entry stays live and leaves no backup behind.
+        Assert.True(licence.ActivateWithKey(SignKey()).IsActivated);
+        var steam = Item(service, "Steam");
+        var hklm = File.ReadAllText(RegistryFile("HKLM"));
+        File.Delete(RegistryFile("HKLM"));
+        Directory.CreateDirectory(RegistryFile("HKLM"));
+        var denied = service.SetStartupEnabled(steam, enable: false);
+        Directory.Delete(RegistryFile("HKLM"));
+        File.WriteAllText(RegistryFile("HKLM"), hklm);
+        Assert.False(denied.Success);
+        Assert.True(denied.RequiresElevation, denied.Message);
+        Assert.Equal("已登记开机自启", Item(service, "Steam").StatusBadge);
 
         // Meanwhile the program wrote another command under the same name.
         Seed("HKCU", HkcuRun, "OneDrive", "String", "C:\\Other\\other.exe");

@@ -98,12 +98,15 @@ public static class SafeFileHelper
             !string.Equals(target, root, StringComparison.OrdinalIgnoreCase))
             return true;
 
-        if (IsReparsePoint(root)) return true;
+        // A drive root was trimmed to "C:", which names that drive's current directory, so its
+        // separator is put back; other paths keep none, so that a linked root is not followed.
+        var rootWithSep = Path.TrimEndingDirectorySeparator(root + Path.DirectorySeparatorChar);
+        if (IsReparsePoint(rootWithSep)) return true;
 
-        var relative = Path.GetRelativePath(root, target);
+        var relative = Path.GetRelativePath(rootWithSep, target);
         if (relative == ".") return false;
 
-        var current = root;
+        var current = rootWithSep;
         foreach (var segment in relative.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries))
         {
             current = Path.Combine(current, segment);
@@ -139,7 +142,7 @@ public static class SafeFileHelper
             if (!target.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return (false, null, 0, "目标文件路径越出受信任根目录。");
 
-            if (HasReparsePointBetween(root, target))
+            if (HasReparsePointBetween(rootDir, target))
                 return (false, null, 0, "路径或其父目录包含重解析点/符号链接，已拒绝读取。");
 
             // 先打开句柄，再用 GetFinalPathNameByHandle 读取句柄的真实最终路径。
@@ -149,7 +152,7 @@ public static class SafeFileHelper
                 16 * 1024, FileOptions.SequentialScan);
             var finalPath = GetFinalPath(stream.SafeFileHandle);
             if (finalPath is null) return (false, null, 0, "无法验证已打开文件句柄的最终路径。");
-            var canonicalRoot = ResolveDirectoryFinalPath(root);
+            var canonicalRoot = ResolveDirectoryFinalPath(rootDir);
             if (canonicalRoot is null) return (false, null, 0, "无法验证根目录的最终路径。");
             if (!finalPath.StartsWith(canonicalRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return (false, null, 0, "已打开文件句柄实际指向根目录之外，已拒绝读取。");
@@ -176,16 +179,27 @@ public static class SafeFileHelper
     private static string? ResolveDirectoryFinalPath(string dirPath)
     {
         // 根目录本身若是重解析点已在 HasReparsePointBetween 中被拒绝;
-        // 此处只做一次额外的 DirectoryInfo 存在性与属性确认。
+        // 此处确认其存在与属性，再从目录句柄取得最终路径（展开 8.3 短名与上级链接），
+        // 与文件句柄的最终路径同一形式。
         try
         {
             var info = new DirectoryInfo(dirPath);
             if (!info.Exists) return null;
             if (info.Attributes.HasFlag(FileAttributes.ReparsePoint)) return null;
-            return NormalizeForCompare(info.FullName);
+            // FILE_FLAG_BACKUP_SEMANTICS lets CreateFileW open a directory; no access right is needed.
+            using var handle = CreateFileW(info.FullName, 0, FileShare.ReadWrite | FileShare.Delete, IntPtr.Zero,
+                FileMode.Open, FileFlagBackupSemantics, IntPtr.Zero);
+            return handle.IsInvalid ? null : GetFinalPath(handle);
         }
         catch { return null; }
     }
+
+    private const uint FileFlagBackupSemantics = 0x02000000;
+
+    // FileShare and FileMode.Open have the values of FILE_SHARE_* and OPEN_EXISTING.
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFileW(string lpFileName, uint dwDesiredAccess,
+        FileShare dwShareMode, IntPtr lpSecurityAttributes, FileMode dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
 
     private static string? GetFinalPath(Microsoft.Win32.SafeHandles.SafeFileHandle handle)
     {

@@ -16,6 +16,10 @@ public sealed record ManagedStartupItem
     public required AdSwitchCleaner.Core.Models.RegistryHiveKind Hive { get; init; }
     public required AdSwitchCleaner.Core.Models.RegistryViewKind View { get; init; }
     public required string SubKey { get; init; }
+    /// <summary>
+    /// The registry kind of the Run value, "String" or "ExpandString", which a backup keeps.
+    /// </summary>
+    public required string ValueKind { get; init; }
     public required bool IsEnabled { get; init; }
     public required bool IsProtected { get; init; }
     public required bool CanToggleDirectly { get; init; }

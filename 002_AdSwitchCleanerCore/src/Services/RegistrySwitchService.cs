@@ -111,7 +111,8 @@ public sealed partial class RegistrySwitchService
                 }
 
                 // 校验 UserSid 是否属于当前 App 用户
-                var currentSid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value;
+                using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                var currentSid = identity.User?.Value;
                 // The owner check is skipped when forcing, when the snapshot has no SID, or when
                 // the current SID cannot be read. Writes store an empty SID when none is
                 // available, so such snapshots pass this check for any user.
@@ -188,7 +189,7 @@ public sealed partial class RegistrySwitchService
                     try
                     {
                         using var writeKey = OpenSubKeyWritable(snapshot.Hive, subKey, snapshot.View)
-                            ?? Registry.CurrentUser.CreateSubKey(subKey, true);
+                            ?? CreateSubKeyWritable(snapshot.Hive, subKey, snapshot.View);
 
                         if (writeKey == null)
                         {
@@ -275,12 +276,13 @@ public sealed partial class RegistrySwitchService
         {
             return _snapshotStore.ExecuteLocked<OperationResult>(state =>
             {
-                // A null SubKey is stored as an empty string, so the snapshot always holds a
-                // non-null path.
-                var subKey = string.IsNullOrEmpty(rule.Locator.SubKey) ? @"" : rule.Locator.SubKey;
+                // An empty SubKey names the marker key that the write creates, so the snapshot
+                // holds the path that was written and rollback can remove it.
+                var subKey = string.IsNullOrEmpty(rule.Locator.SubKey) ? "AdSwitchCleaner_Created_Root" : rule.Locator.SubKey;
                 var valueName = rule.Locator.ValueName;
 
-                var currentSid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? string.Empty;
+                using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+                var currentSid = identity.User?.Value ?? string.Empty;
                 // At most one snapshot is kept per rule, matched ignoring case.
                 var snapshot = state.RegistrySnapshots.FirstOrDefault(s => 
                     string.Equals(s.RuleId, rule.RuleId, StringComparison.OrdinalIgnoreCase));
@@ -290,8 +292,8 @@ public sealed partial class RegistrySwitchService
                 string? rawValueBefore = null;
                 string? kindBefore = null;
 
-                // A read failure is swallowed. Any flags set before the failure stay as they are,
-                // and the original value and kind stay null.
+                // A read failure refuses the first change, since its snapshot could not restore
+                // the original value. A repeat write keeps the first snapshot and goes on.
                 try
                 {
                     using var readKey = OpenSubKeyReadOnly(rule.Locator.Hive, subKey, rule.Locator.View);
@@ -314,6 +316,10 @@ public sealed partial class RegistrySwitchService
                             (kindBefore, rawValueBefore) = RegistryValueSerializer.SerializeForJson(init, readKey, valueName);
                         }
                     }
+                }
+                catch (Exception ex) when (snapshot == null)
+                {
+                    return (false, new OperationResult(false, $"读取原始值失败，为确保可还原已取消修改：{ex.Message}"));
                 }
                 catch
                 {
@@ -365,9 +371,7 @@ public sealed partial class RegistrySwitchService
                 try
                 {
                     using var writeKey = OpenSubKeyWritable(rule.Locator.Hive, subKey, rule.Locator.View)
-                        ?? CreateSubKeyWritable(rule.Locator.Hive,
-                            string.IsNullOrEmpty(subKey) ? "AdSwitchCleaner_Created_Root" : subKey, 
-                            rule.Locator.View);
+                        ?? CreateSubKeyWritable(rule.Locator.Hive, subKey, rule.Locator.View);
 
                     if (writeKey == null)
                     {

@@ -133,6 +133,7 @@ public sealed class StartupManagerService
                     Hive = disabled.Hive,
                     View = disabled.View,
                     SubKey = disabled.SubKey,
+                    ValueKind = disabled.OriginalValueKind,
                     IsEnabled = false,
                     IsProtected = false,
                     CanToggleDirectly = true,
@@ -210,6 +211,7 @@ public sealed class StartupManagerService
                 Hive = snap.Hive,
                 View = snap.View,
                 SubKey = snap.SubKey,
+                ValueKind = snap.OriginalValueKind,
                 IsEnabled = false,
                 IsProtected = false,
                 CanToggleDirectly = true,
@@ -242,8 +244,7 @@ public sealed class StartupManagerService
                     d => string.Equals(d.ItemKey, item.ItemKey, StringComparison.OrdinalIgnoreCase));
                 // An existing backup for this ItemKey is kept as is, so disabling an item that
                 // software re-added never overwrites the first saved command. The value kind is
-                // chosen by hive (HKLM gives ExpandString, HKCU gives String), and EnableStartup
-                // writes it back with that kind.
+                // the one ReadRunKey found, and EnableStartup writes it back with that kind.
                 if (existingBackup is null)
                 {
                     // 写入前先落盘备份（含原始值类型），失败则不动注册表；同步落盘必须成功
@@ -253,7 +254,7 @@ public sealed class StartupManagerService
                         ItemKey = item.ItemKey,
                         ValueName = item.Name,
                         OriginalCommand = item.Command,
-                        OriginalValueKind = item.Hive == RegistryHiveKind.HKLM ? "ExpandString" : "String",
+                        OriginalValueKind = item.ValueKind,
                         SourceLabel = item.SourceLabel,
                         Hive = item.Hive,
                         View = item.View,
@@ -269,17 +270,30 @@ public sealed class StartupManagerService
                     }
                 }
 
-                // Without admin rights, HKLM throws here, and the outer catch turns the exception
-                // message into the result.
-                using var hiveKey = RegistryKey.OpenBaseKey(
-                    item.Hive == RegistryHiveKind.HKLM ? RegistryHive.LocalMachine : RegistryHive.CurrentUser,
-                    MapView(item.View));
-                // 与 Enable 对称：无权限（HKLM）会抛 UnauthorizedAccessException。
-                using var key = hiveKey.CreateSubKey(item.SubKey, true)
-                    ?? throw new IOException($"无法打开注册表键：{item.SubKey}");
-                // An already missing value is not an error, so the saved backup still stands and
-                // the item shows as disabled.
-                key.DeleteValue(item.Name, throwOnMissingValue: false);
+                // Without admin rights, HKLM throws here. The value is then still in place, so a
+                // backup added above is dropped again and the state is saved without it.
+                try
+                {
+                    using var hiveKey = RegistryKey.OpenBaseKey(
+                        item.Hive == RegistryHiveKind.HKLM ? RegistryHive.LocalMachine : RegistryHive.CurrentUser,
+                        MapView(item.View));
+                    // 与 Enable 对称：无权限（HKLM）会抛 UnauthorizedAccessException。
+                    using var key = hiveKey.CreateSubKey(item.SubKey, true)
+                        ?? throw new IOException($"无法打开注册表键：{item.SubKey}");
+                    // An already missing value is not an error, so the saved backup still stands and
+                    // the item shows as disabled.
+                    key.DeleteValue(item.Name, throwOnMissingValue: false);
+                }
+                catch (Exception ex)
+                {
+                    if (existingBackup is null)
+                    {
+                        state.DisabledStartups.RemoveAll(d => string.Equals(d.ItemKey, item.ItemKey, StringComparison.OrdinalIgnoreCase));
+                    }
+
+                    var needsAdmin = ex is UnauthorizedAccessException || ex is System.Security.SecurityException;
+                    return (true, new OperationResult(false, needsAdmin ? $"关闭「{item.Name}」需要以管理员身份运行软件。" : $"关闭开机自启失败：{ex.Message}", needsAdmin));
+                }
 
                 // 校验注册表已真正删除（核心需求：用户可见结果必须真实）
                 bool stillPresent = false;
@@ -304,8 +318,8 @@ public sealed class StartupManagerService
         }
         catch (Exception ex)
         {
-            // Failures from the lock or the registry come back as a result; any backup saved
-            // before the failure remains.
+            // Failures from the lock, the state file or the removal check come back as a result;
+            // any backup saved before the failure remains.
             return new OperationResult(false, ex.Message, false);
         }
     }
@@ -451,6 +465,7 @@ public sealed class StartupManagerService
                     Hive = hive,
                     View = view,
                     SubKey = subKey,
+                    ValueKind = valueKind.ToString(),
                     IsEnabled = true,
                     IsProtected = isProtected,
                     CanToggleDirectly = !isProtected,
