@@ -8,7 +8,7 @@ namespace AdSwitchCleaner.Core.Scanners;
 /// <summary>
 /// 把“规则 + 实测证据 + 环境”解释成一条 RuleScanResult。
 /// 纯逻辑，不直接接触 Windows：注册表读取走 IRegistryProbe，便于测试与跨平台。
-/// 第 4 阶段：HKCU 只作同机备用证据，永不覆盖主扫描结论。
+/// HKCU 只作同机备用证据，永不覆盖主扫描结论。
 /// </summary>
 public sealed class RuleEvaluator
 {
@@ -120,9 +120,9 @@ public sealed class RuleEvaluator
             }
         }
 
-        // 第 4 阶段：浏览器策略同时按 HKLM 与 HKCU 读取。
+        // 浏览器策略同时按 HKLM 与 HKCU 读取。
         // HKLM（本机）为系统级配置，读到值时绝不被 HKCU 覆盖；
-        // HKCU 仅作同机备用证据，供后续分阶段 UI/处方提示使用。
+        // HKCU 仅作同机备用证据。
         RawRegistryEvidence evidence;
         // Despite its name, this holds whichever hive was not chosen as primary evidence, so it
         // can hold HKLM when the primary came from HKCU.
