@@ -666,7 +666,7 @@ namespace AdSwitchCleaner.App
             // Unconfigured rows are left alone even though their switch shows as on. Targets come
             // from the last scan, not from the filtered view.
             var targets = _allAdRows
-                .Where(r => r.Rule.RiskLevel == RiskLevel.Safe && r.Rule.CanAutoDisableInPhase2 && r.ScanResult.EffectiveStatus == EffectiveStatus.AdSwitchOn)
+                .Where(r => r.Rule.RiskLevel == RiskLevel.Safe && r.Rule.CanAutoDisable && r.ScanResult.EffectiveStatus == EffectiveStatus.AdSwitchOn)
                 .ToList();
 
             if (targets.Count == 0)

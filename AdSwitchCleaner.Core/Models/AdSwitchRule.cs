@@ -14,7 +14,7 @@ public sealed record AdSwitchRule
     public required string PlainDescription { get; init; }
     public required RiskLevel RiskLevel { get; init; }
     public required bool RequiresAdminToModify { get; init; }
-    public required bool CanAutoDisableInPhase2 { get; init; }
+    public required bool CanAutoDisable { get; init; }
     /// <summary>
     /// A rule without filters gets an empty one, which applies everywhere.
     /// </summary>

@@ -20,7 +20,7 @@ public sealed record RuleScanResult
     // ==================== Risk ====================
     public required RiskLevel RiskLevel { get; init; }
     public required bool RequiresAdminToModify { get; init; }
-    public required bool CanAutoDisableInPhase2 { get; init; }
+    public required bool CanAutoDisable { get; init; }
 
     // ==================== Runtime evidence (core) ====================
     public required ObservedState ObservedState { get; init; }

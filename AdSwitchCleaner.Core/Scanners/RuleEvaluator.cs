@@ -328,7 +328,7 @@ public sealed class RuleEvaluator
         PlainDescription = rule.PlainDescription,
         RiskLevel = rule.RiskLevel,
         RequiresAdminToModify = rule.RequiresAdminToModify,
-        CanAutoDisableInPhase2 = rule.CanAutoDisableInPhase2,
+        CanAutoDisable = rule.CanAutoDisable,
         ObservedState = observed,
         EffectiveStatus = effective,
         StatusReason = reason,

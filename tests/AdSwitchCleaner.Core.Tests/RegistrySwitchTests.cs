@@ -77,7 +77,7 @@ public sealed class RegistrySwitchTests : StandInTest
         var report = new FullScanOrchestrator(Probe).RunReadOnlyScan(Builtin.Pack);
         // The rows that 一键关闭安全广告开关 takes: safe, auto-disable and on, by default too.
         var targets = report.RuleResults
-            .Where(r => r.RiskLevel == RiskLevel.Safe && r.CanAutoDisableInPhase2 && r.EffectiveStatus == EffectiveStatus.AdSwitchOn)
+            .Where(r => r.RiskLevel == RiskLevel.Safe && r.CanAutoDisable && r.EffectiveStatus == EffectiveStatus.AdSwitchOn)
             .Select(r => Builtin.Rule(r.RuleId))
             .ToList();
         Assert.Equal(5, targets.Count);
