@@ -162,8 +162,8 @@ namespace AdSwitchCleaner.App
                     {
                         // Counts the same two risk levels as the uninstall badge and the bloatware
                         // filter.
-                        var hardwareWarnCount = apps.Count(a => a.RiskLevel == AppRiskLevel.HighRiskBloatware || a.RiskLevel == AppRiskLevel.AdPromoWarning);
-                        SetStatus($"扫描完成：发现 {report.Summary.RulesExplicitOn} 项明确开启的广告开关、{startups.Count(s => s.IsEnabled && !s.IsProtected)} 项第三方开机自启、{hardwareWarnCount} 款高危/含广告软件。");
+                        var riskyAppCount = apps.Count(a => a.RiskLevel == AppRiskLevel.HighRiskBloatware || a.RiskLevel == AppRiskLevel.AdPromoWarning);
+                        SetStatus($"扫描完成：发现 {report.Summary.RulesExplicitOn} 项明确开启的广告开关、{startups.Count(s => s.IsEnabled && !s.IsProtected)} 项第三方开机自启、{riskyAppCount} 款高危/含广告软件。");
                     }
                 }
                 while (_pendingRefresh);
@@ -294,7 +294,7 @@ namespace AdSwitchCleaner.App
                 bool isOff = result.EffectiveStatus == EffectiveStatus.AdSwitchOff;
                 bool isFailed = result.EffectiveStatus == EffectiveStatus.ReadFailed;
 
-                string statusLabels = isOn ? "广告开启中" :
+                string statusLabel = isOn ? "广告开启中" :
                                       isOff ? "广告已关闭" :
                                       isFailed ? "读取失败" : "未显式配置（待确认）";
 
@@ -326,7 +326,7 @@ namespace AdSwitchCleaner.App
                     SubNoteVisibility = Visibility.Visible,
                     IsAdEnabled = swToggleAdEnabled,
                     CanToggle = canToggle,
-                    StatusBadgeText = statusLabels,
+                    StatusBadgeText = statusLabel,
                     BadgeBackground = capsuleBg,
                     BadgeForeground = capsuleFg
                 });
@@ -492,11 +492,11 @@ namespace AdSwitchCleaner.App
             // The null-conditionals cover handlers that can fire while InitializeComponent is
             // still assigning named controls.
             var keyword = TxtSearchApps?.Text?.Trim() ?? string.Empty;
-            bool onlyBloatIds = ChkOnlyBloatware?.IsChecked == true;
+            bool onlyBloatware = ChkOnlyBloatware?.IsChecked == true;
 
             IEnumerable<UninstallRowVm> filtered = _allUninstallRows;
 
-            if (onlyBloatIds)
+            if (onlyBloatware)
             {
                 filtered = filtered.Where(x => x.Item.RiskLevel == AppRiskLevel.HighRiskBloatware || x.Item.RiskLevel == AppRiskLevel.AdPromoWarning);
             }
@@ -523,7 +523,7 @@ namespace AdSwitchCleaner.App
                 if (!string.IsNullOrWhiteSpace(keyword))
                 {
                     TxtEmptyUninstallTitle.Text = "没找到这个软件";
-                    TxtEmptyUninstallHint.Text = onlyBloatIds
+                    TxtEmptyUninstallHint.Text = onlyBloatware
                         ? $"当前勾选了“仅看高危流氓 / 含广告软件”，未匹配到“{keyword}”；取消勾选可搜索全部常规软件。"
                         : $"没有匹配“{keyword}”的已安装软件，请检查拼写或清空搜索词。";
                 }

@@ -124,9 +124,9 @@ public sealed class RuleEvaluator
         // HKLM（本机）为系统级配置，读到值时绝不被 HKCU 覆盖；
         // HKCU 仅作同机备用证据。
         RawRegistryEvidence evidence;
-        // Despite its name, this holds whichever hive was not chosen as primary evidence, so it
-        // can hold HKLM when the primary came from HKCU.
-        RawRegistryEvidence? hkcuEvidence = null, hkcuRecEvidence = null;
+        // The secondary evidence is whichever hive was not chosen as primary evidence, so it can
+        // be HKLM when the primary came from HKCU.
+        RawRegistryEvidence? secondaryEvidence = null, recommendedEvidence = null;
         // Browser policy rules ignore Locator.Hive and always read both HKLM and HKCU.
         if (rule.Category == RuleCategory.BrowserPolicy)
         {
@@ -140,7 +140,7 @@ public sealed class RuleEvaluator
                 : hkcu;
 
             // 备用证据：主证据为 HKCU 时取 HKLM，其他情况取 HKCU。
-            hkcuEvidence = ReferenceEquals(evidence, hklm) ? hkcu : hklm;
+            secondaryEvidence = ReferenceEquals(evidence, hklm) ? hkcu : hklm;
 
             if (rule.Locator.AlsoCheckRecommendedSubKey)
             {
@@ -150,7 +150,7 @@ public sealed class RuleEvaluator
                 var recHkcu = _registryProbe.ReadValue(RegistryHiveKind.HKCU, rule.Locator.View, subKeyRec, rule.Locator.ValueName);
                 // Same precedence as the primary read. Null when neither hive has the Recommended
                 // value, so InterpretEvidence falls back to the rule's missing-value behaviour.
-                hkcuRecEvidence = recHklm.ReadStatus is RegistryReadStatus.Success or RegistryReadStatus.AccessDenied or RegistryReadStatus.Error
+                recommendedEvidence = recHklm.ReadStatus is RegistryReadStatus.Success or RegistryReadStatus.AccessDenied or RegistryReadStatus.Error
                     ? recHklm
                     : recHkcu.ReadStatus is RegistryReadStatus.Success or RegistryReadStatus.AccessDenied or RegistryReadStatus.Error
                         ? recHkcu
@@ -158,7 +158,7 @@ public sealed class RuleEvaluator
             }
             else
             {
-                hkcuRecEvidence = null;
+                recommendedEvidence = null;
             }
         }
         else
@@ -168,7 +168,7 @@ public sealed class RuleEvaluator
             evidence = _registryProbe.ReadValue(rule.Locator.Hive, rule.Locator.View, rule.Locator.SubKey, rule.Locator.ValueName);
         }
 
-        return InterpretEvidence(rule, evidence, hkcuEvidence, hkcuRecEvidence, now);
+        return InterpretEvidence(rule, evidence, secondaryEvidence, recommendedEvidence, now);
     }
 
     private static RuleScanResult InterpretEvidence(AdSwitchRule rule, RawRegistryEvidence evidence,

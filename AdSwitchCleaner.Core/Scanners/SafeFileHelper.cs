@@ -53,9 +53,9 @@ public static class SafeFileHelper
                 segment.IndexOfAny(invalidChars) >= 0)) return null;
 
         // 1. 在 1024 字符的缓冲内读取设备名。
-        var sb = new char[1024];
-        var cch = QueryDosDeviceW(path[..2], sb, (uint)sb.Length);
-        ReadOnlySpan<char> devName = sb;
+        var buffer = new char[1024];
+        var cch = QueryDosDeviceW(path[..2], buffer, (uint)buffer.Length);
+        ReadOnlySpan<char> devName = buffer;
         if (cch == 0 ||
             !devName.StartsWith(@"\Device\", StringComparison.OrdinalIgnoreCase))
             return null;
@@ -83,7 +83,7 @@ public static class SafeFileHelper
     }
 
     [DllImport("kernel32.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
-    private static extern uint QueryDosDeviceW(string lpDeviceName, [Out] char[] lpMaxCount, uint cchMax);
+    private static extern uint QueryDosDeviceW(string lpDeviceName, [Out] char[] lpTargetPath, uint ucchMax);
 
     /// <summary>
     /// 确认从 rootDir 到 targetPath 的每个路径组件均不是重解析点(符号链接)。
