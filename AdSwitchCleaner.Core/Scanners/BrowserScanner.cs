@@ -136,11 +136,7 @@ public sealed class BrowserScanner
                         // name.
                         var displayName = infoNames.TryGetValue(folder, out var n) ? n : folder;
                         // Bounded read inside the User Data root (reparse-safe).
-                        var readResult = SafeFileHelper.ReadBoundedTextInsideRoot(def.UserDataRoot, prefPath, MaxPreferencesBytes);
-                        var ok = readResult.Item1;
-                        var text = readResult.Item2;
-                        var bytesRead = readResult.Item3;
-                        var error = readResult.Item4;
+                        var (ok, text, bytesRead, error) = SafeFileHelper.ReadBoundedTextInsideRoot(def.UserDataRoot, prefPath, MaxPreferencesBytes);
                         // Bytes are added even when the read fails, so failed reads also consume
                         // the total budget.
                         totalBytesRead += bytesRead;
@@ -532,11 +528,7 @@ public sealed class BrowserScanner
             return map;
         }
 
-        var readResult = SafeFileHelper.ReadBoundedTextInsideRoot(userDataRoot, path, MaxPreferencesBytes);
-        var ok = readResult.Item1;
-        var text = readResult.Item2;
-        var bytes = readResult.Item3;
-        var error = readResult.Item4;
+        var (ok, text, bytes, error) = SafeFileHelper.ReadBoundedTextInsideRoot(userDataRoot, path, MaxPreferencesBytes);
         totalBytesRead += bytes;
         if (!ok || text is null)
         {

@@ -204,14 +204,14 @@ public static class SafeFileHelper
     private static string? GetFinalPath(Microsoft.Win32.SafeHandles.SafeFileHandle handle)
     {
         var buffer = new char[1024];
-        uint length = GetFinalPathNameByHandleW(handle, buffer, (uint)buffer.Length, 0);
+        uint length = GetFinalPathNameByHandleW(handle, buffer, (uint)buffer.Length, FileNameNormalized);
         if (length == 0) return null;
         // When the buffer is too small, the return value is the required size including the
         // terminator. The call is retried once with that size.
         if (length >= buffer.Length)
         {
             buffer = new char[checked((int)length) + 1];
-            length = GetFinalPathNameByHandleW(handle, buffer, (uint)buffer.Length, 0);
+            length = GetFinalPathNameByHandleW(handle, buffer, (uint)buffer.Length, FileNameNormalized);
             if (length == 0) return null;
         }
         return NormalizeForCompare(new string(buffer, 0, (int)length));
@@ -219,13 +219,12 @@ public static class SafeFileHelper
 
     private static string NormalizeForCompare(string path)
     {
-        var p = path;
         // "\\?\UNC\srv\share" becomes "\\srv\share" and "\\?\C:\x" becomes "C:\x", so handle paths
         // compare with GetFullPath output. Trimming turns "C:\" into "C:", and callers append the
         // separator back.
-        if (p.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) p = @"\\" + p[8..];
-        else if (p.StartsWith(@"\\?\", StringComparison.OrdinalIgnoreCase)) p = p[4..];
-        return p.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        if (path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) path = @"\\" + path[8..];
+        else if (path.StartsWith(@"\\?\", StringComparison.OrdinalIgnoreCase)) path = path[4..];
+        return path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
     }
 
     // dwFlags 的有效值见 FILE_NAME_NORMALIZED(0x0) 与 FILE_NAME_OPENED(0x8);

@@ -165,7 +165,7 @@ public sealed class StartupAndTaskScanner
                     if (!enabled) continue; // 已禁止的任务提前跳过以减压
 
                     string name = (string)(task.Name ?? string.Empty);
-                    string taskPath = (string)(task.Path ?? (CombineTaskPath(path, name)));
+                    string taskPath = (string)(task.Path ?? CombineTaskPath(path, name));
 
                     bool? isHidden = null;
                     List<string> actionStrings = [];
@@ -244,9 +244,9 @@ public sealed class StartupAndTaskScanner
                         IsHidden = isHidden,
                         ActionKind = actionKind,
                         ActionsSummary = actionsSummary,
-                        Classification = classification.Item1,
-                        ClassificationLabel = classification.Item2,
-                        Note = classification.Item3
+                        Classification = classification.Classification,
+                        ClassificationLabel = classification.Label,
+                        Note = classification.Note
                     });
                 }
                 catch (Exception ex)
@@ -356,7 +356,7 @@ public sealed class StartupAndTaskScanner
         }
 
         // Keywords are searched in the full path and the action text, not only the name.
-        string combined = (fullTaskPath + " " + actionsSummary);
+        string combined = fullTaskPath + " " + actionsSummary;
         if (AdOrPromoKeywords.Any(k => combined.Contains(k, StringComparison.OrdinalIgnoreCase)))
         {
             return (
@@ -412,9 +412,9 @@ public sealed class StartupAndTaskScanner
                     Command = command,
                     ExecutablePath = exePath,
                     TargetExistsLocally = exists,
-                    Classification = classification.Item1,
-                    ClassificationLabel = classification.Item2,
-                    Note = classification.Item3
+                    Classification = classification.Classification,
+                    ClassificationLabel = classification.Label,
+                    Note = classification.Note
                 });
             }
         }
@@ -441,7 +441,7 @@ public sealed class StartupAndTaskScanner
                 // For a .lnk, only its own file name and path are classified, not its target.
                 var classification = ClassifyStartup(fileName, fileFullPath);
                 
-                string note = classification.Item3;
+                string note = classification.Note;
                 if (isLnk)
                 {
                     note += "（启动目录快捷方式，其实际指向程序需在写入阶段进一步核对）";
@@ -454,8 +454,8 @@ public sealed class StartupAndTaskScanner
                     Command = fileFullPath,
                     ExecutablePath = isLnk ? null : fileFullPath, // 普通 exe 释放在此处直接进入检查
                     TargetExistsLocally = isLnk ? null : File.Exists(fileFullPath),
-                    Classification = classification.Item1,
-                    ClassificationLabel = classification.Item2,
+                    Classification = classification.Classification,
+                    ClassificationLabel = classification.Label,
                     Note = note
                 });
             }

@@ -75,14 +75,13 @@ public sealed class WindowsRegistryProbe : IRegistryProbe
                 };
             }
 
-            var formattedRaw = FormatRawValue(rawData, actualKind);
             return new RawRegistryEvidence
             {
                 FullPath = fullPath,
                 RegistryView = viewMapped.ToString(),
                 ReadStatus = RegistryReadStatus.Success,
                 ActualValueKind = actualKind.ToString(),
-                RawValue = formattedRaw,
+                RawValue = FormatRawValue(rawData, actualKind),
             };
         }
         catch (UnauthorizedAccessException ex)

@@ -300,12 +300,12 @@ public sealed partial class RegistrySwitchService
                     if (readKey != null)
                     {
                         keyExists = true;
-                        if (readKey.GetValue(valueName, null) is var rawValueBeforeValue && rawValueBeforeValue != null)
+                        if (readKey.GetValue(valueName, null) is not null)
                         {
                             valueExists = true;
                             // This record only carries context into the serializer and is never
                             // stored.
-                            var init = new RegistryChangeSnapshot
+                            var context = new RegistryChangeSnapshot
                             {
                                 SnapshotId = "temp", RuleId = rule.RuleId, DisplayTitle = rule.Title,
                                 Hive = rule.Locator.Hive, View = rule.Locator.View, UserSid = currentSid, SubKey = subKey, ValueName = valueName,
@@ -313,7 +313,7 @@ public sealed partial class RegistrySwitchService
                                 LastWrittenValueKind = null, LastWrittenRawValue = null,
                                 FirstModifiedAt = DateTimeOffset.Now, LastModifiedAt = DateTimeOffset.Now
                             };
-                            (kindBefore, rawValueBefore) = RegistryValueSerializer.SerializeForJson(init, readKey, valueName);
+                            (kindBefore, rawValueBefore) = RegistryValueSerializer.SerializeForJson(context, readKey, valueName);
                         }
                     }
                 }
