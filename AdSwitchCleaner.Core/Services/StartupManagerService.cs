@@ -48,10 +48,10 @@ public sealed class StartupManagerService
     private static readonly StartupDisplayRule[] StartupDisplayRules =
     {
         new("MicrosoftEdgeAutoLaunch", "Edge 浏览器开机后台启动", "关闭后，开机时不会预加载 Edge，可节省内存，首次打开 Edge 可能稍慢。", true),
-        new("QuarkUpdater", "夸克自动更新组件", "关闭后，开机时不会自动检查更新，需要时可手动打开软件检查更新。", true),
-        new("GoogleUpdater", "Chrome 自动更新组件", "关闭后，开机时不会自动检查更新，需要时可手动打开软件检查更新。", true),
-        new("GoogleUpdate", "Chrome 自动更新组件", "关闭后，开机时不会自动检查更新，需要时可手动打开软件检查更新。", true),
-        new("WpsUpdate", "WPS 自动更新组件", "关闭后，开机时不会自动检查更新，需要时可手动打开软件检查更新。", true),
+        new("QuarkUpdater", "夸克自动更新组件", UpdaterImpact, true),
+        new("GoogleUpdater", "Chrome 自动更新组件", UpdaterImpact, true),
+        new("GoogleUpdate", "Chrome 自动更新组件", UpdaterImpact, true),
+        new("WpsUpdate", "WPS 自动更新组件", UpdaterImpact, true),
         new("360Desktop", "360 桌面助手", "关闭后，桌面整理和推荐提醒不会随开机加载，打开桌面助手后可继续使用。"),
         new("HaloDesktop", "360 桌面助手", "关闭后，桌面整理和推荐提醒不会随开机加载，打开桌面助手后可继续使用。"),
         new("masterwallpaper", "大师壁纸", "关闭后，开机时不会自动切换壁纸或加载动态壁纸，打开大师壁纸后可继续使用。"),
@@ -450,8 +450,8 @@ public sealed class StartupManagerService
                 // "HKLM|Registry32|SOFTWARE\Microsoft\Windows\CurrentVersion\Run|Steam". The view
                 // is part of the key, so the same value name in both HKLM views yields two rows.
                 var itemKey = $"{hive}|{view}|{subKey}|{valueName}";
-                var isProtected = Classify(valueName, value) == StartupClassification.ProtectedSystemComponent;
                 var classification = Classify(valueName, value);
+                var isProtected = classification == StartupClassification.ProtectedSystemComponent;
                 var (friendlyName, exePath, impact) = GetDisplayDetails(valueName, value, classification);
                 items[itemKey] = new ManagedStartupItem
                 {
