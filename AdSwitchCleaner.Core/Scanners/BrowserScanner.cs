@@ -249,11 +249,11 @@ public sealed class BrowserScanner
 
                 if (profile.TryGetProperty("content_settings", out var cs) && cs.ValueKind == JsonValueKind.Object)
                 {
-                    if (cs.TryGetProperty("exceptions", out var ex) && ex.ValueKind == JsonValueKind.Object)
+                    if (cs.TryGetProperty("exceptions", out var exceptions) && exceptions.ValueKind == JsonValueKind.Object)
                     {
-                        if (ex.TryGetProperty("notifications", out var n) && n.ValueKind == JsonValueKind.Object)
+                        if (exceptions.TryGetProperty("notifications", out var notifications) && notifications.ValueKind == JsonValueKind.Object)
                         {
-                            foreach (var kv in n.EnumerateObject())
+                            foreach (var kv in notifications.EnumerateObject())
                             {
                                 if (kv.Value.ValueKind != JsonValueKind.Object)
                                 {
@@ -339,7 +339,7 @@ public sealed class BrowserScanner
                                 }
                             }
                         }
-                        else if (ex.TryGetProperty("notifications", out _))
+                        else if (exceptions.TryGetProperty("notifications", out _))
                         {
                             skippedMalformed++;
                         }
