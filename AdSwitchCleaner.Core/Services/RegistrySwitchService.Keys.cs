@@ -58,9 +58,9 @@ internal static class RegistryValueSerializer
     /// <summary>
     /// The text is formatted as WindowsRegistryProbe formats what it reads: DWord as unsigned
     /// decimal, strings unexpanded. Other kinds are recorded as they are, and rollback refuses
-    /// them. The context names the change being recorded and is not read.
+    /// them.
     /// </summary>
-    internal static (string Kind, string RawValue) SerializeForJson(RegistryChangeSnapshot context, RegistryKey key, string valueName)
+    internal static (string Kind, string RawValue) SerializeForJson(RegistryKey key, string valueName)
     {
         var kind = key.GetValueKind(valueName);
         var raw = key.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames) ?? string.Empty;

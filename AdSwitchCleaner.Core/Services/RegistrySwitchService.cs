@@ -303,17 +303,7 @@ public sealed partial class RegistrySwitchService
                         if (readKey.GetValue(valueName, null) is not null)
                         {
                             valueExists = true;
-                            // This record only carries context into the serializer and is never
-                            // stored.
-                            var context = new RegistryChangeSnapshot
-                            {
-                                SnapshotId = "temp", RuleId = rule.RuleId, DisplayTitle = rule.Title,
-                                Hive = rule.Locator.Hive, View = rule.Locator.View, UserSid = currentSid, SubKey = subKey, ValueName = valueName,
-                                KeyExistedBefore = true, ValueExistedBefore = true, OriginalValueKind = null, OriginalRawValue = null,
-                                LastWrittenValueKind = null, LastWrittenRawValue = null,
-                                FirstModifiedAt = DateTimeOffset.Now, LastModifiedAt = DateTimeOffset.Now
-                            };
-                            (kindBefore, rawValueBefore) = RegistryValueSerializer.SerializeForJson(context, readKey, valueName);
+                            (kindBefore, rawValueBefore) = RegistryValueSerializer.SerializeForJson(readKey, valueName);
                         }
                     }
                 }
